@@ -15,12 +15,12 @@ namespace TrackIt.Application.Web.Base.Controllers
     using TrackIt.Application.Web.Framework.Mvc.Attribute;
     using TrackIt.Business.Administration;
     using TrackIt.Core.BOM.Common;
-    using TrackIt.Core.BOM.Common.Attributes;
     using TrackIt.Core.DataAccess;
     using TrackIt.Core.Credential;
     using TrackIt.Core.FileStorage;
     using TrackIt.Framework.ErrorHandling;
     using TrackIt.Utility.Common;
+    using Logging = TrackIt.Utility.Common.Logging;
     #endregion
     #endregion
 

@@ -11,7 +11,7 @@ namespace TrackIt.Application.Web.Base.Controllers
     using System.Web.Mvc;
     using System.Web.Script.Serialization;
     using System.Linq.Expressions;
-    using System.Linq.Dynamic;
+    using System.Linq.Dynamic.Core;
     using System.Collections.Generic;
     using Models;
     using Models.Grid;
@@ -30,7 +30,7 @@ namespace TrackIt.Application.Web.Base.Controllers
     using TrackIt.Core.Search;
     using TrackIt.Utility.Common;
     using TrackIt.Utility.Common.Logging;
-    using DynamicExpression = System.Linq.Dynamic.DynamicExpression;
+    using DynamicExpression = System.Linq.Dynamic.Core.DynamicExpressionParser;
     #endregion Namespaces
 
 
@@ -345,7 +345,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             {
                 var dataType = data[0].GetType();
                 var sorterString = DataHelper.BuildOrderByClause(sortByColumnName, sortDirection, groupByColumnName, webLayout.Store.IdField);
-                var filteredData = data.AsQueryable().OrderBy(sorterString);
+                IQueryable filteredData = data.AsQueryable().OrderBy(sorterString);
 
                 // Parse the filter params into a collection of Expression trees. Each expression needs to be parsed individually 
                 // because the arguments required by the expressions vary between filter types.

@@ -25,7 +25,6 @@ using TrackIt.Business.Inventory;
 using TrackIt.Business.Administration;
 
 using TrackIt.Application.Web.Base.Models;
-using TrackIt.Application.Web.Base.Models.DataGrid;
 using TrackIt.Application.Web.Base.Models.Lookup;
 
 using TrackIt.Application.Web.Framework.Common;

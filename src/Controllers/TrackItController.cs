@@ -14,7 +14,6 @@ using System.Web.Script.Serialization;
 using System.Web.UI;
 using TrackIt.Application.Web.Base.Configuration;
 using TrackIt.Application.Web.Base.Models.Common;
-using TrackIt.Application.Web.Base.Mvc;
 using TrackIt.Application.Web.Base.Resources;
 using TrackIt.Application.Web.Framework.Common;
 using TrackIt.Application.Web.Framework.Mvc;

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using TrackIt.Application.Web.Base.Models;
+using TrackIt.Core.BOM;
+using TrackIt.Core.Credential;
+using TrackIt.Core.DataAccess;
+
+namespace TrackIt.Application.Web.Base.Controllers
+{
+    /// <summary>
+    /// Pages, counts and ids of the rows of a table or view that a filter (SQL text) selects.
+    /// </summary>
+    public static class DataHelper
+    {
+        /// <summary>
+        /// One page of rows (a limit of 0 gives all from start) ordered by group, sort and id;
+        /// totalRecords gets the count of all rows the filter selects.
+        /// </summary>
+        public static DataTable GetRecordsPage(Credentials credentials, string table, string idField, IEnumerable<string> columns,
+            string sortBy, string sortDirection, string groupBy, string filter, int start, int limit,
+            WebGridViewPagingMode pagingMode, out int totalRecords)
+        {
+            totalRecords = GetTotalRecordCount(credentials, table, filter);
+            var orderBy = BuildOrderByClause(sortBy, sortDirection, groupBy, idField);
+            var sql = String.Format("SELECT {0} FROM {1}{2}{3} LIMIT {4} OFFSET {5}",
+                String.Join(", ", columns), table, Where(filter),
+                orderBy.Length == 0 ? String.Empty : " ORDER BY " + orderBy,
+                limit > 0 ? limit : -1, Math.Max(start, 0));
+            return DataAccess.Query(sql);
+        }
+
+        public static int GetTotalRecordCount(Credentials credentials, string table, string filter)
+        {
+            return Convert.ToInt32(DataAccess.Query("SELECT COUNT(*) FROM " + table + Where(filter)).Rows[0][0]);
+        }
+
+        public static IdCollection GetAllRecordIds(Credentials credentials, string table, string idField, string filter)
+        {
+            var rows = DataAccess.Query(String.Format("SELECT {0} FROM {1}{2} ORDER BY {0}", idField, table, Where(filter)));
+            return new IdCollection(rows.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[0])));
+        }
+
+        /// <summary>
+        /// "GROUP ASC, SORT DIRECTION, ID ASC" without empty or repeated columns; it serves as SQL
+        /// ORDER BY, DataView.Sort and Dynamic LINQ ordering alike.
+        /// </summary>
+        public static string BuildOrderByClause(string sortBy, string sortDirection, string groupBy, string idField)
+        {
+            var parts = new List<KeyValuePair<string, string>>();
+            foreach (var part in new[]
+            {
+                new KeyValuePair<string, string>(groupBy, "ASC"),
+                new KeyValuePair<string, string>(sortBy, String.IsNullOrWhiteSpace(sortDirection) ? "ASC" : sortDirection),
+                new KeyValuePair<string, string>(idField, "ASC")
+            })
+            {
+                if (!String.IsNullOrWhiteSpace(part.Key) && !parts.Any(p => String.Equals(p.Key, part.Key, StringComparison.OrdinalIgnoreCase)))
+                {
+                    parts.Add(part);
+                }
+            }
+            return String.Join(", ", parts.Select(p => p.Key + " " + p.Value));
+        }
+
+        private static string Where(string filter)
+        {
+            return String.IsNullOrWhiteSpace(filter) ? String.Empty : " WHERE " + filter;
+        }
+    }
+}
