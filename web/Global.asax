@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="TrackIt.Application.Web.Framework.Mvc.TrackItMvcApplication" %>
