@@ -79,9 +79,13 @@ namespace TrackIt.Utility.Common
     /// </summary>
     public static class SettingsUtility
     {
+        // Read once: under Mono, a test domain's appSettings can read as empty after the first use.
+        private static readonly Lazy<System.Collections.Specialized.NameValueCollection> Settings =
+            new Lazy<System.Collections.Specialized.NameValueCollection>(() => new System.Collections.Specialized.NameValueCollection(ConfigurationManager.AppSettings));
+
         public static string GetSetting(string name)
         {
-            var value = ConfigurationManager.AppSettings[name];
+            var value = Settings.Value[name];
             return String.IsNullOrEmpty(value) ? null : value;
         }
 
