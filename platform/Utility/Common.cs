@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Threading;
-using System.Web.Hosting;
 
 namespace TrackIt.Utility.Common
 {
@@ -99,7 +98,8 @@ namespace TrackIt.Utility.Common
             {
                 return null;
             }
-            var root = HostingEnvironment.IsHosted ? HostingEnvironment.MapPath("~/") : AppDomain.CurrentDomain.BaseDirectory;
+            // The application root of a web host, the output folder of a test.
+            var root = AppDomain.CurrentDomain.BaseDirectory;
             return Path.GetFullPath(Path.Combine(root, path.StartsWith("~") ? path.TrimStart('~', '/') : path));
         }
     }

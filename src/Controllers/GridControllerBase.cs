@@ -576,7 +576,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
 
             var searchResultsTable = ExecuteSearch(serviceFactoryType, searchMethodName, getSearchResultsMethodName, gridParams.SearchString);
-            var searchResults = searchResultsTable.AsDataView();
+            var searchResults = searchResultsTable.DefaultView;
             return searchResults;
         }
 
