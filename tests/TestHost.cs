@@ -25,6 +25,10 @@ namespace TrackIt.Tests
     {
         public TestHost(bool signIn = true)
         {
+            foreach (var configuration in Configurations)
+            {
+                File.WriteAllText(ConfigurationPath(configuration.Key), configuration.Value);
+            }
             var database = SettingsUtility.GetPath("TrackIt.Database");
             Directory.CreateDirectory(Path.GetDirectoryName(database));
             File.Delete(database);
@@ -43,6 +47,35 @@ namespace TrackIt.Tests
         }
 
         public FakeSession Session { get; private set; }
+
+        private static readonly Dictionary<string, string> Configurations = new Dictionary<string, string>();
+
+        /// <summary>
+        /// Replaces a component's configuration file until the next TestHost restores it.
+        /// </summary>
+        public static void Configure(string key, string xml)
+        {
+            var path = ConfigurationPath(key);
+            if (!Configurations.ContainsKey(key))
+            {
+                Configurations[key] = File.ReadAllText(path);
+            }
+            File.WriteAllText(path, xml);
+        }
+
+        private static string ConfigurationPath(string key)
+        {
+            return Path.Combine(SettingsUtility.GetPath("TrackIt.ConfigurationDirectory"), key + ".xml");
+        }
+
+        /// <summary>
+        /// Gives the controller a request context without running an action.
+        /// </summary>
+        public T Attach<T>(T controller) where T : Controller
+        {
+            controller.ControllerContext = new ControllerContext(new FakeContext(new FakeRequest("/", true, null), Session), new RouteData(), controller);
+            return controller;
+        }
 
         public static void Sql(string sql, params object[] args)
         {
