@@ -193,6 +193,7 @@ namespace TrackIt.Tests
 
         public override int Count { get { return _files.Count; } }
         public override HttpPostedFileBase this[string name] { get { return _files.Find(f => f.Key == name).Value; } }
+        public override HttpPostedFileBase this[int index] { get { return _files[index].Value; } }
         public override string[] AllKeys { get { return _files.ConvertAll(f => f.Key).ToArray(); } }
         public override IEnumerator GetEnumerator() { return AllKeys.GetEnumerator(); }
     }
