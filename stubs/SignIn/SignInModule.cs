@@ -1,7 +1,6 @@
 // Stand-in for the sign-in service: opens each new HTTP session's client session for the
 // technician that the TrackIt.SignIn.Technician setting names, read from the database.
 using System;
-using System.Linq;
 using System.Web;
 using TrackIt.Application.Web.Base;
 using TrackIt.Application.Web.Framework.Mvc;
