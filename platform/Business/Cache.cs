@@ -129,7 +129,7 @@ namespace TrackIt.Business.Cache
                 case FilterOperator.IsNull:
                     return column + " IS NULL";
                 case FilterOperator.InsensitiveStartsWith:
-                    args.Add(((string)parameter.Value).Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%");
+                    args.Add(Core.DataAccess.DatabaseDialectHelper.EscapeLikeText((string)parameter.Value) + "%");
                     return String.Format("{0} LIKE @p{1} ESCAPE '\\'", column, args.Count - 1);
                 default:
                     var value = parameter.Value;

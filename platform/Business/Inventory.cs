@@ -28,7 +28,7 @@ namespace TrackIt.Business.Inventory
         /// </summary>
         public AssetTypeInfoCollection GetAllHierarchicalAssetTypeInfos(DBSession session)
         {
-            var rows = session.Query("SELECT Id, LocalizedName, SystemAssetTypeId, ParentId FROM AssetType ORDER BY LocalizedName")
+            var rows = session.Query("SELECT Id, LocalizedName, SystemAssetTypeId, ParentId FROM AssetType")
                               .Rows.Cast<DataRow>().ToList();
             var types = rows.ToDictionary(r => Convert.ToInt32(r["Id"]), r => new AssetTypeInfo
             {

@@ -164,6 +164,14 @@ namespace TrackIt.Core.DataAccess
     public static class DatabaseDialectHelper
     {
         /// <summary>
+        /// Text for a LIKE pattern with ESCAPE '\': its own wildcards match literally.
+        /// </summary>
+        public static string EscapeLikeText(string text)
+        {
+            return text.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
+        }
+
+        /// <summary>
         /// A date as a quoted SQL literal, in the form the database stores dates.
         /// </summary>
         public static string GetSqlDateString(DateTime value)

@@ -73,7 +73,7 @@ namespace TrackIt.Core.Search
                 }
                 var sql = String.Format("SELECT * FROM {0} WHERE {1}", _table,
                     String.Join(" OR ", _columns.Select(c => c + " LIKE @p0 ESCAPE '\\'")));
-                var pattern = "%" + _searchText.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+                var pattern = "%" + DataAccess.DatabaseDialectHelper.EscapeLikeText(_searchText) + "%";
                 using (var connection = DataAccess.DataAccess.OpenConnection())
                 using (var command = DataAccess.DataAccess.CreateCommand(connection, sql, pattern))
                 {
