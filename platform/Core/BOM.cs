@@ -25,13 +25,6 @@ namespace TrackIt.Core.BOM
     [Serializable]
     public class BOMCollection<T> : List<T>, IBOMCollection
     {
-        public BOMCollection()
-        {
-        }
-
-        public BOMCollection(IEnumerable<T> items) : base(items)
-        {
-        }
     }
 
     [Serializable]

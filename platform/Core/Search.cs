@@ -42,11 +42,6 @@ namespace TrackIt.Core.Search
 
         public SearchResults Results { get; private set; }
 
-        public bool IsAborted
-        {
-            get { return _aborted; }
-        }
-
         public void Search()
         {
             ThreadPool.QueueUserWorkItem(state => Run());

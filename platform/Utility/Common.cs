@@ -46,11 +46,6 @@ namespace TrackIt.Utility.Common
         public StringList(IEnumerable<string> values) : base(values)
         {
         }
-
-        public StringList(string value)
-        {
-            Add(value);
-        }
     }
 
     public static class SystemUtility

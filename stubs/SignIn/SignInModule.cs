@@ -35,7 +35,7 @@ namespace TrackIt.Stubs.SignIn
         {
             var name = SettingsUtility.GetSetting("TrackIt.SignIn.Technician");
             var rows = DataAccess.Query("SELECT Id, Name, FullName FROM Technician WHERE Name = @p0 AND IsEnabled = 1", name);
-            if (name == null || rows.Rows.Count == 0)
+            if (rows.Rows.Count == 0)
             {
                 return;
             }
