@@ -64,6 +64,16 @@ namespace TrackIt.Tests
         }
 
         [Fact]
+        public void AListWhoseValueAndTextAreOneColumnServesThatColumn()
+        {
+            var host = new TestHost();
+            TestHost.Sql("INSERT INTO PURCHASE (PONUM) VALUES (500), (501), (610)");
+            Assert.Equal("{\"success\":true,\"data\":{\"Items\":[{\"Value\":\"\",\"Text\":\"\"},{\"Value\":500,\"Text\":\"500\"},{\"Value\":501,\"Text\":\"501\"},{\"Value\":610,\"Text\":\"610\"}],\"TotalCount\":3}}",
+                host.Run(new LookupController(), "GetPurchaseOrderList").Text);
+            Assert.Contains("\"Items\":[{\"Value\":500,\"Text\":\"500\"},{\"Value\":501,\"Text\":\"501\"}],\"TotalCount\":2", host.Run(new LookupController(), "GetPurchaseOrderList", new { query = "50" }).Text);
+        }
+
+        [Fact]
         public void TheAssetListKeepsTheCurrentAssetAndFallsBackWhenTheUserOwnsNone()
         {
             var host = new TestHost();

@@ -25,7 +25,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             totalRecords = GetTotalRecordCount(credentials, table, filter);
             var orderBy = BuildOrderByClause(sortBy, sortDirection, groupBy, idField);
             var sql = String.Format("SELECT {0} FROM {1}{2}{3} LIMIT {4} OFFSET {5}",
-                String.Join(", ", columns), table, Where(filter),
+                String.Join(", ", columns.Distinct(StringComparer.OrdinalIgnoreCase)), table, Where(filter),
                 orderBy.Length == 0 ? String.Empty : " ORDER BY " + orderBy,
                 limit > 0 ? limit : -1, Math.Max(start, 0));
             return DataAccess.Query(sql);
