@@ -95,6 +95,20 @@ namespace TrackIt.Tests
         }
 
         [Fact]
+        public void FastPagingCutsLaterPagesFromTheKeptRowsUntilTheQueryChanges()
+        {
+            var host = Host();
+            const string bySummary = "[{\"property\":\"Summary\",\"direction\":\"ASC\"}]";
+            Assert.Contains("\"totalCount\":3,\"records\":[{\"id\":1,",
+                host.Run(new TestGridController(), "GetData", new { id = "WebGrid.1", pagingMode = 1, start = 0, limit = 2, sort = bySummary }).Text);
+            TestHost.Sql("INSERT INTO WorkOrder (Summary, Status) VALUES ('Alarm', 'Open'), ('Backup', 'Open')");
+            Assert.Equal("{\"success\":true,\"data\":{\"totalCount\":3,\"records\":[{\"id\":3,\"summary\":\"VPN broken\"}]}}",
+                host.Run(new TestGridController(), "GetData", new { id = "WebGrid.1", pagingMode = 1, start = 2, limit = 2, sort = bySummary }).Text);
+            Assert.Contains("\"totalCount\":5,", host.Run(new TestGridController(), "GetData", new { id = "WebGrid.1", pagingMode = 0, start = 2, limit = 2, sort = bySummary }).Text);
+            Assert.Contains("\"totalCount\":5,", host.Run(new TestGridController(), "GetData", new { id = "WebGrid.1", pagingMode = 1, start = 2, limit = 2 }).Text);
+        }
+
+        [Fact]
         public void FiltersOfEachTypeNarrowTheRows()
         {
             var host = Host();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using TrackIt.Application.Web.Base.Models;
 using TrackIt.Core.BOM;
 using TrackIt.Core.Credential;
@@ -15,20 +16,47 @@ namespace TrackIt.Application.Web.Base.Controllers
     public static class DataHelper
     {
         /// <summary>
+        /// The rows of each client session's last Fast-paged query (the session's credentials are the key).
+        /// </summary>
+        private static readonly ConditionalWeakTable<Credentials, KeptQuery> KeptQueries = new ConditionalWeakTable<Credentials, KeptQuery>();
+
+        private class KeptQuery
+        {
+            public string Sql;
+            public DataView Rows;
+        }
+
+        /// <summary>
         /// One page of rows (a limit of 0 gives all from start) ordered by group, sort and id;
-        /// totalRecords gets the count of all rows the filter selects.
+        /// totalRecords gets the count of all rows the filter selects. Normal paging queries each page;
+        /// Fast paging reads all rows of a query once and cuts its later pages from the kept DataView.
         /// </summary>
         public static DataTable GetRecordsPage(Credentials credentials, string table, string idField, IEnumerable<string> columns,
             string sortBy, string sortDirection, string groupBy, string filter, int start, int limit,
             WebGridViewPagingMode pagingMode, out int totalRecords)
         {
-            totalRecords = GetTotalRecordCount(credentials, table, filter);
             var orderBy = BuildOrderByClause(sortBy, sortDirection, groupBy, idField);
-            var sql = String.Format("SELECT {0} FROM {1}{2}{3} LIMIT {4} OFFSET {5}",
+            var sql = String.Format("SELECT {0} FROM {1}{2}{3}",
                 String.Join(", ", columns.Distinct(StringComparer.OrdinalIgnoreCase)), table, Where(filter),
-                orderBy.Length == 0 ? String.Empty : " ORDER BY " + orderBy,
-                limit > 0 ? limit : -1, Math.Max(start, 0));
-            return DataAccess.Query(sql);
+                orderBy.Length == 0 ? String.Empty : " ORDER BY " + orderBy);
+            if (pagingMode == WebGridViewPagingMode.Fast)
+            {
+                var kept = KeptQueries.GetOrCreateValue(credentials);
+                if (kept.Sql != sql)
+                {
+                    kept.Rows = DataAccess.Query(sql).DefaultView;
+                    kept.Sql = sql;
+                }
+                totalRecords = kept.Rows.Count;
+                var page = kept.Rows.Table.Clone();
+                foreach (var row in kept.Rows.Cast<DataRowView>().Skip(Math.Max(start, 0)).Take(limit > 0 ? limit : totalRecords))
+                {
+                    page.ImportRow(row.Row);
+                }
+                return page;
+            }
+            totalRecords = GetTotalRecordCount(credentials, table, filter);
+            return DataAccess.Query(String.Format("{0} LIMIT {1} OFFSET {2}", sql, limit > 0 ? limit : -1, Math.Max(start, 0)));
         }
 
         public static int GetTotalRecordCount(Credentials credentials, string table, string filter)
