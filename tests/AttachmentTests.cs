@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Web.Mvc;
 using TrackIt.Application.Web.Base.Controllers;
+using TrackIt.Application.Web.Base.Models;
 using TrackIt.Core.BOM.Common;
 using TrackIt.Utility.Common;
 using Xunit;
@@ -47,6 +48,11 @@ namespace TrackIt.Tests
 
             var list = host.Run(new AttachmentController(), "GetAll", new { attachmentType = "WorkOrder", entityId = 7, entityGuid = Entity }).Text;
             Assert.Matches("^\\{\"success\":true,\"data\":\\[\\{\"Name\":\"a.txt\",\"Size\":5,.*\"CreatedBy\":\"admin\".*\\},\\{\"Name\":\"old.txt\",\"Size\":3,.*\"CreatedBy\":\"bob\".*\\}\\]\\}$", list);
+
+            var service = host.Attach(new AttachmentController()).GetService();
+            Assert.Throws<ArgumentException>(() => service.Add(BaseAttachmentType.WorkOrder, Entity,
+                new AttachmentDTO(BaseAttachmentType.WorkOrder, "docs/b.txt", 2, "admin", DateTime.Now, "admin", DateTime.Now), new byte[] { 1, 2 }));
+            Assert.False(Directory.Exists(Storage(Entity + "/docs")));
         }
 
         [Fact]
@@ -78,6 +84,7 @@ namespace TrackIt.Tests
             var missing = host.Run(new AttachmentController(), "Open", new { attachmentType = "WorkOrder", entityId = 7, entityGuid = Entity, fileName = "c.txt" });
             Assert.Contains("Could not open attachment c.txt.", missing.Text);
             Assert.Contains("Could not open attachment ../x.", host.Run(new AttachmentController(), "Open", new { attachmentType = "WorkOrder", entityId = 7, entityGuid = Entity, fileName = "../x" }).Text);
+            Assert.Contains("Could not open attachment ..\\7\\b.txt.", host.Run(new AttachmentController(), "Open", new { attachmentType = "WorkOrder", entityId = 7, entityGuid = Entity, fileName = "..\\7\\b.txt" }).Text);
         }
 
         [Fact]

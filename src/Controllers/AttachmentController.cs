@@ -286,12 +286,13 @@ namespace TrackIt.Application.Web.Base.Controllers
 
         /// <summary>
         /// This is true only for a non-empty single path segment: no invalid file-name characters,
-        /// such as path separators, and not "." or "..".
+        /// no part that the host reads as a path separator, and not "." or "..".
         /// </summary>
         private static bool IsFileName(string name)
         {
             return !string.IsNullOrEmpty(name)
                 && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
+                && Path.GetFileName(name) == name
                 && name != "."
                 && name != "..";
         }

@@ -295,6 +295,12 @@ namespace TrackIt.Application.Web.Base.Controllers
         /// <param name="fileContent">File content.</param>
         public void Add(BaseAttachmentType attachmentType, Guid entityGuid, AttachmentDTO attachmentDto, byte[] fileContent)
         {
+            // The name is checked before it is combined into a storage path, as in Get.
+            if (!IsFileName(attachmentDto.Name))
+            {
+                throw new ArgumentException("Attachment file name is not valid.", "attachmentDto");
+            }
+
             // storage it in a temporary location
             var added = GetAddedAttachments(entityGuid);
             var deleted = GetDeletedAttachmentNames(entityGuid);
@@ -369,6 +375,7 @@ namespace TrackIt.Application.Web.Base.Controllers
         {
             return !string.IsNullOrEmpty(name)
                 && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
+                && Path.GetFileName(name) == name
                 && name != "."
                 && name != "..";
         }
