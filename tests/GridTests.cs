@@ -145,6 +145,11 @@ namespace TrackIt.Tests
                 userFilters = "[{\"Type\":\"string\",\"Field\":\"Summary\",\"Value\":\"%PRINTER\"},{\"Type\":\"numeric\",\"Field\":\"Hours\",\"Comparison\":\"lt\",\"Value\":\"3\"}]"
             }).Text;
             Assert.Equal("{\"success\":true,\"data\":{\"totalCount\":2,\"records\":[{\"Id\":1,\"Summary\":\"Printer jam\",\"Hours\":2},{\"Id\":3,\"Summary\":\"printer toner\",\"Hours\":1}]}}", text);
+            Assert.Contains("\"totalCount\":0", host.Run(new TestGridController(), "GetData", new
+            {
+                id = "WebGrid.1", src = "x", service = "TestGridService", method = "Items", limit = 10,
+                userFilters = "[{\"Type\":\"list\",\"Field\":\"Status\",\"Value\":\"Open\"}]"
+            }).Text);
             Assert.Contains("Failed to retrieve the data for grid view WebGrid.1.", host.Run(new TestGridController(), "GetData", new { id = "WebGrid.1", src = "x", service = "TestGridService", method = "Nope" }).Text);
         }
 

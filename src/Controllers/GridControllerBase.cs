@@ -58,7 +58,7 @@ namespace TrackIt.Application.Web.Base.Controllers
 
         #region Fields
 
-        private static readonly Expression<Func<bool>> NoMatchesExpression = () => false;
+        private static readonly Expression<Func<object, bool>> NoMatchesExpression = it => false;
         #endregion Fields
 
 

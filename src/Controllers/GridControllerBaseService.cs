@@ -6,6 +6,7 @@ namespace TrackIt.Application.Web.Base.Controllers
     using System.Collections.Generic;
     using System.Globalization;
     using System.Linq;
+    using System.Text.RegularExpressions;
     using System.Web.Script.Serialization;
 
     using TrackIt.Application.Web.Base.Models.Grid;
@@ -26,6 +27,9 @@ namespace TrackIt.Application.Web.Base.Controllers
         private const string TodayFilterAlias = "FILTER_ALIAS_DAY0";
         private const string TomorrowFilterAlias = "FILTER_ALIAS_DAY1";
         private const string CurrentTechnicianNameFilterAlias = "FILTER_ALIAS_USER";
+
+        private static readonly Regex FilterFieldPattern = new Regex(@"\A\w*\z");
+        private static readonly Regex FilterComparisonPattern = new Regex(@"\A([<>=!]{1,2}|eq|lt|gt|(not )?like|is (not )?null)?\z", RegexOptions.IgnoreCase);
 
         #endregion
 
@@ -104,6 +108,13 @@ namespace TrackIt.Application.Web.Base.Controllers
                 filters.AddRange(new JavaScriptSerializer().Deserialize<List<WebGridViewFilter>>(appFiltersString));
             }
 
+            // Field and comparison go into the SQL where clause and the Dynamic LINQ filters as they
+            // are, so each must be a column name and an operator.
+            if (filters.Any(filter => !FilterFieldPattern.IsMatch(filter.Field ?? "") || !FilterComparisonPattern.IsMatch(filter.Comparison ?? "")))
+            {
+                throw new ArgumentException("A grid filter's field or comparison is not valid.");
+            }
+
             return filters;
         }
 
@@ -163,7 +174,7 @@ namespace TrackIt.Application.Web.Base.Controllers
                         return this.BuildFilterString(filter.Field, filter.Comparison, DatabaseDialectHelper.GetSqlDateString((DateTime.Today.AddDays(1).ToUniversalTime()).AddMinutes(timeDifference)));
                 }
 
-                var startOfDay = (filter.Context is DateTime) ? (DateTime)filter.Context : DateTime.ParseExact(filter.Value, "MM/dd/yyyy", CultureInfo.CurrentUICulture).Date.ToUniversalTime().AddMinutes(timeDifference);
+                var startOfDay = (filter.Context is DateTime) ? (DateTime)filter.Context : DateTime.ParseExact(filter.Value, "MM/dd/yyyy", CultureInfo.InvariantCulture).Date.ToUniversalTime().AddMinutes(timeDifference);
 
                 switch (this.NormalizeComparison(filter.Comparison))
                 {
