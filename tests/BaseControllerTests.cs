@@ -24,6 +24,7 @@ namespace TrackIt.Tests
             Assert.Contains("\"summary\":\"Failed to retrieve data for User Lookup 9 lookup.\"", response.Text);
             Assert.Contains("\"errorId\":", response.Text);
             Assert.Contains("\"report\":", response.Text);
+            Assert.EndsWith(">Could not open attachment R&amp;D.txt.</p>", host.Attach(new TestController()).ErrorHtml("R&D.txt"));
         }
     }
 }

@@ -79,6 +79,14 @@ namespace TrackIt.Tests
             Assert.True(host.Attach(new TestController()).MailTo("[cut]", message, out url));
             Assert.True(url.Length <= 2010);
             Assert.EndsWith("[cut]", url);
+
+            message.Body = "short body";
+            for (int i = 0; i < 150; i++)
+            {
+                message.ToAddresses.Add(new MessageAddress("user" + i + "@example.com"));
+            }
+            Assert.True(host.Attach(new TestController()).MailTo("[cut]", message, out url));
+            Assert.EndsWith("&body=[cut]", url);
         }
 
         [Fact]

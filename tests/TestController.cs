@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.Globalization;
+using System.IO;
 using System.Threading;
 using System.Web.Mvc;
 using TrackIt.Application.Web.Base.Controllers;
@@ -26,6 +27,11 @@ namespace TrackIt.Tests
         public string HelpUrl(bool isMobile)
         {
             return GetOnlineHelpUrl(isMobile);
+        }
+
+        public string ErrorHtml(string fileName)
+        {
+            return BuildErrorHtmlReport(new IOException("Not found."), AttachmentWebErrorCode.Open, fileName);
         }
 
         public bool MailTo(string note, Message message, out string url)

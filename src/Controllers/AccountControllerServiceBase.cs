@@ -72,6 +72,7 @@ namespace TrackIt.Application.Web.Base.Controllers
                     {
                         // Get the user SID
                         sid = _userPrincipal.Sid.ToString();
+                        _userPrincipal.Dispose();
                     }
                 }
             }

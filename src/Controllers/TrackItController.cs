@@ -558,9 +558,9 @@ namespace TrackIt.Application.Web.Base.Controllers
                                         new JsonActionException(wrappedException, code, parameters);
             var errorMessageJsonObject = JsonErrorResult(jsonActionException);
             // The JSON is placed in a single-quoted attribute, and jsonActionException.Message is
-            // added without HTML encoding.
+            // HTML encoded.
             return @"<p id='error' errorInfo='" + System.Web.Helpers.Json.Encode(errorMessageJsonObject.Data) + "'>" +
-                                      jsonActionException.Message + "</p>";
+                                      HttpUtility.HtmlEncode(jsonActionException.Message) + "</p>";
         }
 
         protected void CloseClientSession()
@@ -624,15 +624,15 @@ namespace TrackIt.Application.Web.Base.Controllers
             // The bound checks the built URL, not the body, so encoding growth is taken into
             // account. Each pass shrinks the body from the original cut down, and the note is
             // appended again every time rather than piling up.
-            while(url.Length > MAX_MAILTO_URI_LENGTH)
+            while(url.Length > MAX_MAILTO_URI_LENGTH && tBody.Length > 0)
             {
                 truncatedBody = true;
                 // Removes at least 10 chars per pass, or about a ninth of the overflow, rounded
                 // up. A body char can encode to several URL chars, so a ninth is a guess that may
                 // take more than one pass. Example: a URL of 2100 chars is 90 over, so 10 chars
                 // go; at 2300 it is 290 over, so 33 go. A body shorter than the amount removed
-                // throws.
-                tBody = tBody.Remove(tBody.Length-(int)Math.Max(10, Math.Ceiling((url.Length - MAX_MAILTO_URI_LENGTH)/9f)));
+                // goes whole, and the cutting stops once the body is empty.
+                tBody = tBody.Remove(Math.Max(0, tBody.Length-(int)Math.Max(10, Math.Ceiling((url.Length - MAX_MAILTO_URI_LENGTH)/9f))));
                 queryParams["body"] = tBody + bodyTruncatedNote;
                 // This rebuild uses message.ToAddressValue, while the first build joined
                 // ToAddresses with ";". The URL checked against the limit can therefore carry a
@@ -648,10 +648,9 @@ namespace TrackIt.Application.Web.Base.Controllers
             string rawLink = Request.Url.GetLeftPart(UriPartial.Authority) +
                              Request.ApplicationPath + UriPathDelimiter + actionPath;
             rawLink = Regex.Replace(rawLink, "([^:])//", "$1/");
-            // Keys and values get only UrlPathEncode, so "&", "=" and "+" in a value pass through
-            // unescaped, unlike in ConvertQueryParamsToQueryString.
+            // Keys and values are URL encoded, so "&", "=" and "+" in a value stay part of it.
             return rawLink + '?' + string.Join("&", Array.ConvertAll(
-                queryParams.AllKeys, key => string.Format("{0}={1}", HttpUtility.UrlPathEncode(key), HttpUtility.UrlPathEncode(queryParams[key]))));
+                queryParams.AllKeys, key => string.Format("{0}={1}", HttpUtility.UrlEncode(key), HttpUtility.UrlEncode(queryParams[key]))));
         }
 
         protected static string BuildMailToUrl(string toAddress, NameValueCollection queryParams)
