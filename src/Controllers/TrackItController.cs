@@ -648,9 +648,8 @@ namespace TrackIt.Application.Web.Base.Controllers
             string rawLink = Request.Url.GetLeftPart(UriPartial.Authority) +
                              Request.ApplicationPath + UriPathDelimiter + actionPath;
             rawLink = Regex.Replace(rawLink, "([^:])//", "$1/");
-            // Keys and values are URL encoded, so "&", "=" and "+" in a value stay part of it.
-            return rawLink + '?' + string.Join("&", Array.ConvertAll(
-                queryParams.AllKeys, key => string.Format("{0}={1}", HttpUtility.UrlEncode(key), HttpUtility.UrlEncode(queryParams[key]))));
+            // Values are escaped as in a mail link, so "&", "=" and "+" in a value stay part of it.
+            return rawLink + '?' + ConvertQueryParamsToQueryString(queryParams);
         }
 
         protected static string BuildMailToUrl(string toAddress, NameValueCollection queryParams)
