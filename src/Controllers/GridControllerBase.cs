@@ -129,7 +129,7 @@ namespace TrackIt.Application.Web.Base.Controllers
                 else
                 {
                     Log.Error("Failed to retrieve grid view state. Grid view could not be found ({0}).", gridViewName);
-                    throw new JsonActionException((ErrorCode)GridWebErrorCode.GetState, gridViewName);
+                    throw new JsonActionException(GridWebErrorCode.GetState, gridViewName);
                 }
             }
             catch (JsonActionException)
@@ -138,7 +138,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
             catch (Exception exception)
             {
-                throw new JsonActionException(exception, (ErrorCode)GridWebErrorCode.GetState, gridViewName);
+                throw new JsonActionException(exception, GridWebErrorCode.GetState, gridViewName);
             }
         }
 
@@ -164,7 +164,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
             catch (Exception exception)
             {
-                throw new JsonActionException(exception, (ErrorCode)GridWebErrorCode.GetViews, id);
+                throw new JsonActionException(exception, GridWebErrorCode.GetViews, id);
             }
         }
 
@@ -203,7 +203,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
             catch (Exception exception)
             {
-                throw new JsonActionException(exception, (ErrorCode)GridWebErrorCode.GetData, gridParams.GridViewName);
+                throw new JsonActionException(exception, GridWebErrorCode.GetData, gridParams.GridViewName);
             }
         }
 
@@ -233,7 +233,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
             catch (Exception exception)
             {
-                throw new JsonActionException(exception, (ErrorCode)GridWebErrorCode.GetTotalRecordCount, gridParams.GridViewName);
+                throw new JsonActionException(exception, GridWebErrorCode.GetTotalRecordCount, gridParams.GridViewName);
             }
         }
         #endregion Actions
@@ -252,7 +252,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
             catch (Exception exception)
             {
-                throw new JsonActionException(exception, (ErrorCode)GridWebErrorCode.SetState, gridViewName);
+                throw new JsonActionException(exception, GridWebErrorCode.SetState, gridViewName);
             }
         }
 
@@ -266,7 +266,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
             catch (Exception exception)
             {
-                throw new JsonActionException(exception, (ErrorCode)GridWebErrorCode.ClearState, gridViewName);
+                throw new JsonActionException(exception, GridWebErrorCode.ClearState, gridViewName);
             }
         }
         #endregion Actions Not Supported
@@ -612,13 +612,13 @@ namespace TrackIt.Application.Web.Base.Controllers
                             }
                             else if (searchHandler.Results != null && searchHandler.Results.Errors != null && searchHandler.Results.Errors.Count > 0)
                             {
-                                throw new JsonActionException((ErrorCode)GridWebErrorCode.SearchError, String.Join(Environment.NewLine, searchHandler.Results.Errors.ToArray()));
+                                throw new JsonActionException(GridWebErrorCode.SearchError, String.Join(Environment.NewLine, searchHandler.Results.Errors.ToArray()));
                             }
                         }
                         else
                         {
                             searchHandler.AbortSearch();
-                            throw new JsonActionException((ErrorCode)GridWebErrorCode.SearchTimeOut);
+                            throw new JsonActionException(GridWebErrorCode.SearchTimeOut);
                         }
                     }
                 }

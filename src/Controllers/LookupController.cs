@@ -802,7 +802,7 @@ namespace TrackIt.Application.Web.Base.Controllers
 
             // The blank item is only requested when no search text was given, which matches the
             // rule in the table-based overload.
-            LookupItemList itemList = GetItemList((IList)caCollection, valueField, displayField, includeBlankItem && String.IsNullOrEmpty(query));
+            LookupItemList itemList = GetItemList(caCollection, valueField, displayField, includeBlankItem && String.IsNullOrEmpty(query));
 
             var data = new LookupData()
             {
