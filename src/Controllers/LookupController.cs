@@ -394,10 +394,10 @@ namespace TrackIt.Application.Web.Base.Controllers
             {
                 // The default of -1 means the parameter is absent, and an empty list is returned
                 // in that case.
-                int workOrderNoteType = TrackItBaseController.GetRequestParam(Request, "workOrderNoteType", -1);
+                int workOrderNoteType = TrackItBaseController.GetRequestParam(Request, "workOrderNoteType", UndefinedEnumValue);
 
                 LookupData lookupData = new LookupData();
-                if (workOrderNoteType != -1)
+                if (workOrderNoteType != UndefinedEnumValue)
                 {
                     WorkOrderNoteType itemWorkOrderNoteType = (WorkOrderNoteType)Enum.ToObject(typeof(WorkOrderNoteType), workOrderNoteType);
 
