@@ -64,15 +64,15 @@ namespace TrackIt.Application.Web.Base.Controllers
             {
                 // This binds with the user's own credentials, so wrong credentials fail here and
                 // are logged, not thrown.
-                using (PrincipalContext _principalContext = new PrincipalContext(ContextType.Domain, domainName, windowsUserName, password))
+                using (PrincipalContext principalContext = new PrincipalContext(ContextType.Domain, domainName, windowsUserName, password))
                 {
-                    UserPrincipal _userPrincipal = UserPrincipal.FindByIdentity(_principalContext, IdentityType.SamAccountName, windowsUserName);
+                    UserPrincipal userPrincipal = UserPrincipal.FindByIdentity(principalContext, IdentityType.SamAccountName, windowsUserName);
                     // An account that is not found leaves sid null, so the method returns false.
-                    if (_userPrincipal != null)
+                    if (userPrincipal != null)
                     {
                         // Get the user SID
-                        sid = _userPrincipal.Sid.ToString();
-                        _userPrincipal.Dispose();
+                        sid = userPrincipal.Sid.ToString();
+                        userPrincipal.Dispose();
                     }
                 }
             }

@@ -179,7 +179,7 @@ namespace TrackIt.Application.Web.Base.Controllers
                 foreach (string name in names)
                 {
                     // remove from pending added
-                    var item = existingAttachments.Find(item2 => item2.Name == name);
+                    var item = existingAttachments.Find(attachment => attachment.Name == name);
                     if (item != null)
                     {
                         // delete from temp folder

@@ -780,7 +780,7 @@ namespace TrackIt.Application.Web.Base.Controllers
         /// "query" request parameters as the table-based overload, but builds filter parameters
         /// instead of SQL text.
         /// </summary>
-        private LookupData GetLookupData(DBSession DatabaseSession, string valueField, string displayField,
+        private LookupData GetLookupData(DBSession databaseSession, string valueField, string displayField,
             CachedEntityType cachedEntityType, bool includeBlankItem, params FilterParameter[] extraFilterParameters)
         {
             int start = TrackItBaseController.GetRequestParam(Request, "start", 0);
@@ -797,7 +797,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             {
                 // totalCount is filled by reference with the full number of matching entities, not
                 // the size of this page. This lets the client page through the results.
-                caCollection = cache.GetEntities(cachedEntityType, DatabaseSession.Credentials, limit, pageNumber, parameters, ref totalCount);
+                caCollection = cache.GetEntities(cachedEntityType, databaseSession.Credentials, limit, pageNumber, parameters, ref totalCount);
             }
 
             // The blank item is only requested when no search text was given, which matches the

@@ -46,7 +46,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             using (var reporting = ReportingFactory.GetInstance(ClientCredentials))
             {
                 // Get the registry object that contains reports to be filled by the services.
-                ReportsRegistry _Registry = reporting.CreateReportsRegistry();
+                ReportsRegistry registry = reporting.CreateReportsRegistry();
 
                 // specify the dynamic filter that used to specify the requested 
                 var filters = new ReportFilterFieldList();
@@ -57,7 +57,7 @@ namespace TrackIt.Application.Web.Base.Controllers
                     ReportFilterField.FilterOperator.OR)));
                     
                 // Create the report.
-                return reporting.CreateReport(_Registry, reportKey, filters, true);
+                return reporting.CreateReport(registry, reportKey, filters, true);
             }
         }
 
