@@ -182,7 +182,7 @@ namespace TrackIt.Application.Web.Base.Configuration
             ValueUtility.AssertNotEmptyOrNullString("gridViewName", gridViewName);
             // An unknown grid name gets a new configuration built from the section-wide defaults
             // with no custom fields. It is not cached, so each call creates a new instance.
-            var gridViewConfig = _gridViewConfiguration.ContainsKey(gridViewName)
+            return _gridViewConfiguration.ContainsKey(gridViewName)
                                      ? _gridViewConfiguration[gridViewName]
                                      : new WebGridViewConfiguration(gridViewName,
                                                                     new WebGridViewOptionsConfiguration(
@@ -190,8 +190,6 @@ namespace TrackIt.Application.Web.Base.Configuration
                                                                         _defaultPagingMode,
                                                                         _defaultShowCount,
                                                                         null));
-
-            return gridViewConfig;
         }
 
         /// <summary>

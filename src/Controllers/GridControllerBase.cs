@@ -309,9 +309,7 @@ namespace TrackIt.Application.Web.Base.Controllers
 
             // Transform records to serializable anonymous columns.
             var columns = records.Columns.Cast<DataColumn>();
-            var serializableRecords = records.AsEnumerable().Select(r => columns.ToDictionary(c => c.ColumnName.ToLower(), c => r[c]));
-
-            return serializableRecords;
+            return records.AsEnumerable().Select(r => columns.ToDictionary(c => c.ColumnName.ToLower(), c => r[c]));
         }
 
         private IEnumerable GetRecordsFromExternalSource(GridView gridView, GridParams gridParams, out int totalRecordCount)
@@ -398,8 +396,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             var service = (TrackItControllerService)serviceType.InvokeMember(null, BindingFlags.CreateInstance, null, null, new object[] { this }); 
 
             // Call method that retrieves data.
-            var result = (IList)method.Invoke(service, new object[] { args });
-            return result;
+            return (IList)method.Invoke(service, new object[] { args });
         }
 
         private List<Expression> BuildFilterExpressions(IEnumerable<WebGridViewFilter> filters, Type dataType)
@@ -490,8 +487,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             // Do not use records.Count as it seems to cache count so it always returns the same value (?).
             totalRecordCount = results.Count;
 
-            var searchResults = ProcessSearchResults(results, webLayout, gridParams);
-            return searchResults;
+            return ProcessSearchResults(results, webLayout, gridParams);
         }
 
         private IEnumerable ProcessSearchResults(DataView searchResults, WebGridViewLayout webGridViewLayout, GridParams gridParams)
@@ -509,8 +505,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             // XmlSerializer used by the JsonResult implementation unable to serialize them) so 
             // we need to transform the results into serializable key-value pairs (dictionaries).
             var columns = searchResults.Table.Columns.Cast<DataColumn>().ToArray();
-            var serializableResults = records.Select(r => columns.ToDictionary(c => c.ColumnName.ToLower(), c => r[c.ColumnName]));
-            return serializableResults;
+            return records.Select(r => columns.ToDictionary(c => c.ColumnName.ToLower(), c => r[c.ColumnName]));
         }
 
         private DataView GetSearchResultsFromService(GridParams gridParams)
@@ -576,8 +571,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             }
 
             var searchResultsTable = ExecuteSearch(serviceFactoryType, searchMethodName, getSearchResultsMethodName, gridParams.SearchString);
-            var searchResults = searchResultsTable.DefaultView;
-            return searchResults;
+            return searchResultsTable.DefaultView;
         }
 
         private DataTable ExecuteSearch(Type serviceFactoryType, string searchMethodName, string getSearchResultsMethodName, string searchString)
@@ -700,8 +694,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             var targetType = target as Type ?? target.GetType();
 
             var method = targetType.GetMethod(methodName, args.Select(p => p != null ? p.GetType() : typeof(Object)).ToArray());
-            var result = (T)method.Invoke(target is Type ? null : target, args);
-            return result;
+            return (T)method.Invoke(target is Type ? null : target, args);
         }
 
         private static string[] GetQueryColumnNames(WebGridViewLayout webGridViewLayout, string sortByColumnName, string groupByColumnName, IEnumerable<string> requiredColumnNames)
@@ -712,13 +705,11 @@ namespace TrackIt.Application.Web.Base.Controllers
                     .Where(a => a.a.field.Required || (a.column != null && !a.column.hidden))
                     .Select(a => a.a.field.Name);
 
-            var queryColumnNames = webLayoutColumnNames
+            return webLayoutColumnNames
                 .Concat(new[] { webGridViewLayout.Store.IdField, sortByColumnName, groupByColumnName ?? String.Empty })
                 .Concat(requiredColumnNames.Where(c => c != null)).Except(new[] { String.Empty })  // Add required columns and remove empty column names
                 .Distinct()
                 .ToArray();
-
-            return queryColumnNames;
         }
 
         protected GridView FindActiveGridView(DBSession dbSession, string gridKey)

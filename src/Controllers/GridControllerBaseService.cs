@@ -77,8 +77,7 @@ namespace TrackIt.Application.Web.Base.Controllers
         {
             var webLayout = gridView.GetWebLayout(true);
             var filterString = BuildFilterString(webLayout.Store.Filters, gridParams);
-            IdCollection recordIds = DataHelper.GetAllRecordIds(this.ClientCredentials, webLayout.Store.Table, webLayout.Store.IdField, filterString);
-            return recordIds;
+            return DataHelper.GetAllRecordIds(this.ClientCredentials, webLayout.Store.Table, webLayout.Store.IdField, filterString);
         }
 
         internal string BuildFilterString(IEnumerable<WebGridViewFilter> storeFilters, GridParams gridParams)

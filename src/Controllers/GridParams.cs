@@ -86,7 +86,7 @@ namespace TrackIt.Application.Web.Base.Controllers
         {
             // PageSize of 0 is what a request without a limit produces; consumers decide whether
             // that means no paging.
-            var grid = new GridParams()
+            return new GridParams()
                 {
                     GridViewName = request.GetRequestParam(IdKey, default(string)),
                     DataSource = request.GetRequestParam(DataSourceKey, default(string)),
@@ -112,7 +112,6 @@ namespace TrackIt.Application.Web.Base.Controllers
                     Arg3 = request.GetRequestParam(ServiceMethodArg3Key, default(object)),
                     Arg4 = request.GetRequestParam(ServiceMethodArg4Key, default(object)),
                 };
-            return grid;
         }
 
         #endregion

@@ -644,12 +644,11 @@ namespace TrackIt.Application.Web.Base.Controllers
             if (includeBlankItem && String.IsNullOrEmpty(query))
                 lookupItemList.Insert(0, new LookupItem());
 
-            var data = new LookupData()
+            return new LookupData()
             {
                 Items = lookupItemList,
                 TotalCount = totalRecords
             };
-            return data;
         }
 
         private static WorkOrderType FindWorkOrderType(DBSession dbSession, string typeName, string subTypeName)
@@ -804,13 +803,11 @@ namespace TrackIt.Application.Web.Base.Controllers
             // rule in the table-based overload.
             LookupItemList itemList = GetItemList(caCollection, valueField, displayField, includeBlankItem && String.IsNullOrEmpty(query));
 
-            var data = new LookupData()
+            return new LookupData()
             {
                 Items = itemList,
                 TotalCount = totalCount
             };
-
-            return data;
         } 
 
         #endregion

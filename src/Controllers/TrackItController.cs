@@ -389,8 +389,7 @@ namespace TrackIt.Application.Web.Base.Controllers
             if(!HelpStartPage.StartsWith(UriPathDelimiter))
                 pathBuilder.Append(UriPathDelimiter);
             pathBuilder.Append(HelpStartPage);
-            string path = pathBuilder.ToString();
-            return path;
+            return pathBuilder.ToString();
         }
 
         private static string GetSupportUrl()
@@ -532,9 +531,8 @@ namespace TrackIt.Application.Web.Base.Controllers
             //so we pass it here.
             string userName = (ClientSession != null) ?
                                 (ClientCredentials != null ? ClientCredentials.FullName : null) : null;
-            var errorInfo = new ErrorInfo(ApplicationName, userName, SerialNumber,
-                                          SupportUrl, ClientVersion.ToString(), (BaseException)ex);
-            return errorInfo;
+            return new ErrorInfo(ApplicationName, userName, SerialNumber,
+                                 SupportUrl, ClientVersion.ToString(), (BaseException)ex);
         }
 
         protected string BuildErrorHtmlReport(Exception ex)
@@ -809,8 +807,7 @@ namespace TrackIt.Application.Web.Base.Controllers
                 }
             }
 
-            var webConfiguration = new WebConfiguration();
-            return webConfiguration;
+            return new WebConfiguration();
         }
         
         protected string GetCopyrightMessageInternal()
